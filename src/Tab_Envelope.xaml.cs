@@ -1,0 +1,52 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Collections.Specialized;
+
+namespace Pelrinor
+{
+	/// <summary>
+	/// Interaction logic for Tab Envelope.xaml
+	/// </summary>
+	public partial class SndEnvelopeCtrl : UserControl
+	{
+		#region LocalDP
+
+		// Using a DependencyProperty as the backing store for Timbre.  This enables animation, styling, binding, etc...
+		public static readonly DependencyProperty TimbreProperty =
+			DependencyProperty.Register("Timbre", typeof(SndTimbre), 
+				typeof(SndEnvelopeCtrl), new FrameworkPropertyMetadata(null, OnTimbreChanged));
+
+		public SndTimbre Timbre
+		{
+			get { return (SndTimbre)GetValue(TimbreProperty); }
+			set { SetValue(TimbreProperty, value); }
+		}
+
+		#endregion
+
+		public KeyPoint keypointControl;
+
+		public SndEnvelopeCtrl()
+		{
+			this.InitializeComponent();
+		}
+
+		public static void OnTimbreChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
+		{
+            SndEnvelopeCtrl pic = o as SndEnvelopeCtrl;
+            // Nothing is hooked unless keypointControl was assigned before Timbre changes.
+            if (pic.keypointControl != null)
+            {
+                pic.Timbre.PitchEnvelope.Point_List.CollectionChanged += pic.keypointControl.Point_List_CollectionChanged;
+                // The default view is shared by every binding to this list, so moving the current
+                // point anywhere reaches the key-point editor.
+                CollectionViewSource.GetDefaultView(pic.Timbre.PitchEnvelope.Point_List).CurrentChanged += pic.keypointControl.KeyPoint_CurrentChanged;
+                // Replays the whole list as one Add so the editor shows points that existed before
+                // the handlers were attached.
+                pic.keypointControl.Point_List_CollectionChanged(pic, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, pic.Timbre.PitchEnvelope.Point_List));
+            }
+		}
+
+	}
+}
