@@ -266,7 +266,7 @@ namespace Pelrinor
             tmpTimbre.Harmonic_List[0].Point_List[0] = (SndPoint)CollectionViewSource.GetDefaultView(Harmonic.Point_List).CurrentItem;
 
             FunParm parm = new FunParm(tmpTimbre.Total_Time);
-            WaveSample w = FunMaster.HarmonicTimbral(parm, tmpTimbre, tmpTimbre.Harmonic_List[0]);  w.Play(window.ProgressBarMain);
+            Function w = FunMaster.HarmonicTimbral(parm, tmpTimbre, tmpTimbre.Harmonic_List[0]);  w.Play(window.ProgressBarMain);
         }
         #endregion
 

@@ -459,7 +459,7 @@ namespace Pelrinor
 		public void Play()
 		{
 			FunParm parm = new FunParm(Timbre.Total_Time);
-			FunMaster master = FunMaster.Timbre(parm, Timbre);
+			Function master = FunMaster.Timbre(parm, Timbre);
 
 
 			master.Play(ProgressBarMain);

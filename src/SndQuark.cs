@@ -3,9 +3,9 @@ using System.Xml.Serialization;
 using System.ComponentModel;
 using System.Reflection;
 
-using Value = Pelrinor.ValueAttribute;
-using HarmonicSpecific = Pelrinor.HarmonicSpecificAttribute;
-using NameUni = Pelrinor.NameUniAttribute;
+using Value = Pelrinor.Value;
+using HarmonicSpecific = Pelrinor.HarmonicSpecific;
+using NameUni = Pelrinor.NameUni;
 
 
 
