@@ -264,6 +264,12 @@ namespace Pelrinor {
 			}
 		}
 
+		private void HarmonicGridPlay_Click(object sender, RoutedEventArgs e) {
+			// The row's harmonic becomes current first, since HarmonicPlay_Click plays the current one.
+			CollectionViewSource.GetDefaultView(this.Timbre.Harmonic_List).MoveCurrentTo(((Button) sender).DataContext);
+			this.HarmonicPlay_Click(sender, e);
+		}
+
 		public void HarmonicPlay_Click(object sender, RoutedEventArgs e) {
 			// The control must be hosted in MainWindow, or this cast throws.
 			MainWindow mw = (MainWindow) Window.GetWindow(this);
