@@ -108,7 +108,7 @@ namespace Pelrinor
 
     public static Function LoadFile(String path)
     {
-      return new Function(new FunParm(), new FileStream(path, FileMode.Open));
+      return new Function(new FunParm(), new FileStream(path, FileMode.Open, FileAccess.Read));
     }
 
     public static Function OutlineSharp(FunParm parm, Function points, Function lengths)
@@ -138,13 +138,13 @@ namespace Pelrinor
 
     /// <summary>
     /// Draws a fresh random factor every sample, with no interpolation, and never returns below 0.
-    /// With no depth it returns 1.
+    /// With no depth it returns the input unchanged.
     /// </summary>
     public static Double QuarkNoiseSimple(Function instance, SndQuark q1, SndQuark q2, Double weight, Double input)
     {
       Double strength = Function.WeightAvg(q1.Noise_Depth, q2.Noise_Depth, weight);
       if (strength == 0)
-        return 1;
+        return input;
       Double output = input * ((rnd.NextDouble() * 2 - 1) * strength + 1);
       if (output >= 0)
         return output;

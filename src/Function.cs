@@ -155,9 +155,9 @@ namespace Pelrinor
             {
                 MessageBox.Show("Chunk data signature missing in the file");
             }
-            // Reads up to fileSize bytes. ReadBytes stops at the end of the stream, so a shorter
-            // file yields fewer bytes.
-            byte[] buf = br.ReadBytes(fileSize);
+            // Reads as many bytes as the data chunk's length field gives. ReadBytes stops at the
+            // end of the stream, so a shorter file yields fewer bytes.
+            byte[] buf = br.ReadBytes((int)br.ReadUInt32());
             br.Close();
             // Now interpret the WAV information as samples.
             int len = buf.Length / 2;

@@ -160,7 +160,8 @@ namespace Pelrinor
             SndHarmonic result = new SndHarmonic();
             result.Mute = Mute;
             result.Name = Name;
-            result.Pitch = Pitch;
+            result.IsHarmonic = IsHarmonic;
+            result.pitch = pitch;
             result.Volume = Volume;
 
             foreach (SndPoint p in this.Point_List)

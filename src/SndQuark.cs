@@ -248,17 +248,16 @@ namespace Pelrinor
         {
             SndQuark clone = new SndQuark();
 
-            // Every public property is copied through its getter and setter, including the percent
-            // views. The order from GetProperties is not guaranteed, so a percent view can be
-            // applied last. Its 2-decimal rounding then wins: Shape_Triangularity 0.123456 becomes
-            // 0.1235. Speed is copied already rounded to 3 decimals.
-            PropertyInfo[] properties = typeof(SndQuark).GetProperties();
+            // Every stored value is copied from its field, so the copy is exact and the getters'
+            // rounding does not reach it.
+            FieldInfo[] fields = typeof(SndQuark).GetFields(BindingFlags.Instance | BindingFlags.NonPublic);
 
-            // PropertyChanged is an event, not a property, so the clone starts with no
-            // subscribers.
-            foreach (PropertyInfo p in properties)
+            // Only the double fields are copied, not the PropertyChanged event's field, so the
+            // clone starts with no subscribers.
+            foreach (FieldInfo p in fields)
             {
-                p.SetValue(clone, p.GetValue(this, null), null);
+                if (p.FieldType == typeof(double))
+                    p.SetValue(clone, p.GetValue(this));
             }
 
             return clone;

@@ -142,6 +142,7 @@ namespace Pelrinor
                 {
                     sustain_Volume = value;
                     OnPropertyChanged("Sustain_Volume");
+                    OnPropertyChanged("Sustain_Vol100");
                     OnPropertyChanged("Sustain_Volume_Tooltip");
                 }
             }

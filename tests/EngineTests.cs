@@ -141,6 +141,23 @@ namespace Pelrinor.Tests
             Assert.Same(wave, FunLib.NormalizeDown(parm, wave));
         }
 
+        [Fact]
+        public void SimpleNoiseWithNoDepthPassesTheInputOn()
+        {
+            SndHarmonic harmonic = new SndHarmonic();
+            for (int i = 0; i < 3; i++)
+            {
+                harmonic.Point_List.Add(new SndPoint());
+                harmonic.Point_List[i].Basic.Noise_Speed = 44100;
+            }
+            harmonic.Point_List[0].Basic.Noise_Depth = 0.5;
+            FunParm parm = new FunParm { SampleCount = 10 };
+
+            double[] samples = Render(FunLib.BasicNoise(parm, harmonic, FunLib.Constant(parm, 0.25)), parm);
+
+            Assert.All(samples.Skip(5), s => Assert.Equal(0.25, s));
+        }
+
         private static double Shape(SndQuark quark, double x)
         {
             // With no frequency the cycle position stays where it is put.

@@ -197,6 +197,10 @@ namespace Pelrinor.Tests
             Assert.Equal(0.4, harmonic.Point_List[0].Tremolo.Shape_Skew);
             Assert.Single(harmonic.Point_List);
             Assert.NotSame(harmonic.Point_List[0].Vibrato, clone.Point_List[0].Vibrato);
+
+            SndHarmonic envelope = (SndHarmonic)new SndHarmonic { IsHarmonic = false, Pitch = 440.25 }.Clone();
+            Assert.False(envelope.IsHarmonic);
+            Assert.Equal(440.25, envelope.Pitch);
         }
 
         [Fact]
