@@ -320,6 +320,11 @@ namespace Pelrinor
 				// This runs before InitializeComponent, so named controls are still null at this
 				// point.
 				this.openFile(args[0]);
+				// A file that could not be read leaves no timbre, so a new one is made.
+				if (this.Timbre == null)
+				{
+					this.InitTimbre();
+				}
 			}
 			else
 			{
@@ -338,7 +343,11 @@ namespace Pelrinor
 			#region OpenFileDialog
 			openTimbre.DefaultExt = "timbre";
 			openTimbre.Filter = "Timbre file|*.timbre";
-			openTimbre.InitialDirectory = Environment.CurrentDirectory;
+			// A file opened from the start argument has already set the folder.
+			if (string.IsNullOrEmpty(openTimbre.InitialDirectory))
+			{
+				openTimbre.InitialDirectory = Environment.CurrentDirectory;
+			}
 			openTimbre.RestoreDirectory = true;
 			openTimbre.Title = "Open Timbre";
 			#endregion
@@ -398,9 +407,10 @@ namespace Pelrinor
 
 		private void openFile(string path)
 		{
+			FileStream fs = null;
 			try
 			{
-				FileStream fs = new FileStream(path, FileMode.Open);
+				fs = new FileStream(path, FileMode.Open, FileAccess.Read);
 				XmlReaderSettings settings = new XmlReaderSettings();
 				// The probe parse skips DTDs and resolves no external resources.
 				settings.DtdProcessing = DtdProcessing.Ignore;
@@ -415,7 +425,7 @@ namespace Pelrinor
 				XPathNodeIterator iterator = (XPathNodeIterator)nav.Evaluate("//Basic");
 				// The probe reader closed the first stream (CloseInput), so the file is opened
 				// again for deserialization.
-				fs = new FileStream(path, FileMode.Open);
+				fs = new FileStream(path, FileMode.Open, FileAccess.Read);
 				if (iterator.Count == 0)
 				{
 					Pelrinor.LegacyA.SndTimbre Timbre1 = (Pelrinor.LegacyA.SndTimbre)(new XmlSerializer(typeof(Pelrinor.LegacyA.SndTimbre))).Deserialize(fs);
@@ -434,13 +444,22 @@ namespace Pelrinor
 				isSaved = true;
 				this.windowTitleUpdate();
 			}
-			catch (InvalidOperationException)
+			catch (Exception ex) when (ex is InvalidOperationException || ex is XmlException)
 			{
-				// XmlSerializer reports unreadable content as InvalidOperationException. Timbre,
-				// file and isSaved are assigned only after deserialization returns, so on this
-				// path they keep their old values.
+				// XmlSerializer reports unreadable content as InvalidOperationException, and a file
+				// that is not well-formed XML gives XmlException. Timbre, file and isSaved are
+				// assigned only after deserialization returns, so on this path they keep their old
+				// values.
 				MessageBox.Show("I cann't understand the selected file :(\r\nMake sure it contain a proper Pelrinor Timbre description.", "Error reading the file", MessageBoxButton.OK, MessageBoxImage.Hand);
 				return;
+			}
+			finally
+			{
+				// Closes the stream that a failed read left open.
+				if (fs != null)
+				{
+					fs.Close();
+				}
 			}
 		}
 
@@ -526,12 +545,22 @@ namespace Pelrinor
 			XmlSerializer writer =
 				new XmlSerializer(this.Timbre.GetType());
 
-			FileStream file =
-				new FileStream(filename, FileMode.Create);
+			try
+			{
+				using (FileStream file =
+					new FileStream(filename, FileMode.Create))
+				{
+					writer.Serialize(file, this.Timbre);
 
-			writer.Serialize(file, this.Timbre);
-
-			file.Close();
+					file.Close();
+				}
+			}
+			catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+			{
+				// isSaved keeps its value, so unsaved changes are still asked about on close.
+				MessageBox.Show(ex.Message, "Error saving the file", MessageBoxButton.OK, MessageBoxImage.Hand);
+				return;
+			}
 
 			this.isSaved = true;
 			windowTitleUpdate();
@@ -686,21 +715,33 @@ namespace Pelrinor
 
 		private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
+			FileStream outStream = null;
 			try
 			{
-				FileStream outStream = new FileStream(saveExportWave.FileName, FileMode.Create);
-				// With no result an empty file is still created at the chosen path, since
-				// FileMode.Create truncates.
-				if (e.Result != null)
+				outStream = new FileStream(saveExportWave.FileName, FileMode.Create);
+				// With no result, from a cancelled or failed render, an empty file is still
+				// created at the chosen path, since FileMode.Create truncates.
+				if (e.Error == null && e.Result != null)
 				{
 					((MemoryStream)e.Result).WriteTo(outStream);
 				}
 				outStream.Close();
 
 			}
-			catch (IOException ex)
+			catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
 			{
 				MessageBox.Show(ex.Message, "Export error", MessageBoxButton.OK, MessageBoxImage.Hand);
+			}
+			finally
+			{
+				if (outStream != null)
+				{
+					outStream.Close();
+				}
+			}
+			if (e.Error != null)
+			{
+				MessageBox.Show(e.Error.Message, "Export error", MessageBoxButton.OK, MessageBoxImage.Hand);
 			}
 			form.Close();
 

@@ -286,7 +286,7 @@ namespace Pelrinor
                                 double octaves = Math.Log(p.Basic.Speed, 2);
                                 return "Pitch:\r\n" +
                                    "f = " + freq + " Hz\r\n" +
-                                   "T = " + Math.Round(1000 / h.Pitch, 2) + " ms\r\n" +
+                                   "T = " + Math.Round(1000 / freq, 2) + " ms\r\n" +
                                    "Relation to Fundamental:\r\n" +
                                    p.Basic.Speed + " : 1\r\n" +
                                    "  = " + Math.Round(octaves, 2) + " octave\r\n" +

@@ -318,6 +318,8 @@ namespace Pelrinor
         private static void OnTimbreChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
             SndSpectrumGraphCtrl graph = o as SndSpectrumGraphCtrl;
+            if (graph.Timbre == null)
+                return;
             if (graph.IsHarmonic)
             {
                 graph.HighLight.Fill = (Brush)graph.FindResource("KeypointHighlightSpectrumBrush");
@@ -930,7 +932,7 @@ namespace Pelrinor
 							Panel.SetZIndex(keyPointsOrdered[i], i);
 						}
 
-						if (envelope != null)
+						if (envelope != null && current != null)
 							HighLight.Margin = new Thickness(SnapX(envelope, envelope.Point_List.IndexOf(current), width) - 1 - this.HighLight.Width/2, SnapY(pitch * current.Basic.Speed * envelope.Pitch, spectrumDrawScalePitchMax, spectrumDrawScalePitchMin, LogScale, ADSRCanvas.ActualHeight) - 1 - this.HighLight.Height/2, 0, 0);
 						KeyPointCanvas.Visibility = Visibility.Visible;
 						HighLightCanvas.Visibility = Visibility.Visible;
@@ -1397,8 +1399,14 @@ namespace Pelrinor
 				PngBitmapEncoder pngImage = new PngBitmapEncoder();
 				pngImage.Frames.Add(BitmapFrame.Create(render));
 				System.IO.FileStream f = new System.IO.FileStream(saveFileDialog.FileName, System.IO.FileMode.Create);
-				pngImage.Save(f);
-				f.Close();
+				try
+				{
+					pngImage.Save(f);
+				}
+				finally
+				{
+					f.Close();
+				}
 			}
 		}
 

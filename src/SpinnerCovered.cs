@@ -282,18 +282,26 @@ namespace Pelrinor
         #region SmallIncrement Handling
         protected override void OnIncreaseSmall()
         {
+            var oldValue = Value;
             base.OnIncreaseSmall();
 
-            modifier += 0.01;
-            target.Fill.RelativeTransform = new TranslateTransform(modifier, 0.0);
+            if (oldValue != Value)
+            {
+                modifier += 0.01;
+                target.Fill.RelativeTransform = new TranslateTransform(modifier, 0.0);
+            }
         }
 
         protected override void OnDecreaseSmall()
         {
+            var oldValue = Value;
             base.OnDecreaseSmall();
 
-            modifier -= 0.01;
-            target.Fill.RelativeTransform = new TranslateTransform(modifier, 0.0);
+            if (oldValue != Value)
+            {
+                modifier -= 0.01;
+                target.Fill.RelativeTransform = new TranslateTransform(modifier, 0.0);
+            }
         }
         #endregion
     }

@@ -35,8 +35,9 @@ namespace Pelrinor
 		public static void OnTimbreChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
 		{
             SndEnvelopeCtrl pic = o as SndEnvelopeCtrl;
-            // Nothing is hooked unless keypointControl was assigned before Timbre changes.
-            if (pic.keypointControl != null)
+            // Nothing is hooked unless keypointControl was assigned before Timbre changes, or
+            // when there is no timbre.
+            if (pic.keypointControl != null && pic.Timbre != null)
             {
                 pic.Timbre.PitchEnvelope.Point_List.CollectionChanged += pic.keypointControl.Point_List_CollectionChanged;
                 // The default view is shared by every binding to this list, so moving the current

@@ -41,7 +41,7 @@ namespace Pelrinor
       {
         // With no selected point or only one point there is nothing to interpolate across, so the
         // label reads zero.
-        if (currentPoint == null || currentHarmonic.Point_List.Count <= 1)
+        if (currentPoint == null || currentHarmonic == null || currentHarmonic.Point_List.Count <= 1)
           return "[0 % = 0 ms]";
         
         // The selected index divided by the last index gives 0..1; with 11 points and index 5,
@@ -54,6 +54,7 @@ namespace Pelrinor
     static void OnTimbreChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
     {
       var sndWaveformCtrl = o as SndWaveformCtrl;
+      if (sndWaveformCtrl.Timbre == null) return;
       // Existing harmonics are run through the add handler as if newly added, so they get the same
       // subscriptions as later ones.
       foreach (SndHarmonic sndHarmonic in sndWaveformCtrl.Timbre.Harmonic_List)

@@ -29,6 +29,9 @@ namespace Pelrinor {
 
 		private static void OnTimbreChanged(DependencyObject o, DependencyPropertyChangedEventArgs e) {
 			SndSpectrumCtrl obj = (SndSpectrumCtrl) o;
+			if (obj.Timbre == null) {
+				return;
+			}
 
 			System.ComponentModel.ListSortDirection? dir = obj.HarmonicGridColumnPitch.SortDirection;
 
