@@ -35,8 +35,8 @@ namespace Pelrinor
 		public static void OnTimbreChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
 		{
             SndEnvelopeCtrl pic = o as SndEnvelopeCtrl;
-            // Nothing is hooked unless keypointControl was assigned before Timbre changes, or
-            // when there is no timbre.
+            // Nothing is hooked while there is no timbre, or unless keypointControl was assigned
+            // before Timbre changes.
             if (pic.keypointControl != null && pic.Timbre != null)
             {
                 pic.Timbre.PitchEnvelope.Point_List.CollectionChanged += pic.keypointControl.Point_List_CollectionChanged;
