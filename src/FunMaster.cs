@@ -64,8 +64,8 @@ namespace Pelrinor
             // Muted harmonics are left out of the mix, and the sum is scaled down so that adding
             // many harmonics does not push it out of range.
             return FunLib.NormalizeDown(parm, FunLib.Add(parm, harmonics
-                .Where(SndHarmonic => !SndHarmonic.Mute)
-                .Select(SndHarmonic => HarmonicFull(parm, SndHarmonic, pitchInput))
+                .Where(harmonic => !harmonic.Mute)
+                .Select(harmonic => HarmonicFull(parm, harmonic, pitchInput))
                 .ToArray()
             ));
         }

@@ -397,9 +397,9 @@ namespace Pelrinor
 		public void dataModified()
 		{
 			// The title is rewritten only on the change from saved to unsaved, not on every edit.
-			bool isSaved_ = this.isSaved;
+			bool wasSaved = this.isSaved;
 			this.isSaved = false;
-			if (isSaved_)
+			if (wasSaved)
 			{
 				this.windowTitleUpdate();
 			}
@@ -428,8 +428,7 @@ namespace Pelrinor
 				fs = new FileStream(path, FileMode.Open, FileAccess.Read);
 				if (iterator.Count == 0)
 				{
-					Pelrinor.LegacyA.SndTimbre Timbre1 = (Pelrinor.LegacyA.SndTimbre)(new XmlSerializer(typeof(Pelrinor.LegacyA.SndTimbre))).Deserialize(fs);
-					this.Timbre = Timbre1.Timbre111();
+					this.Timbre = ((Pelrinor.LegacyA.SndTimbre)(new XmlSerializer(typeof(Pelrinor.LegacyA.SndTimbre))).Deserialize(fs)).Timbre111();
 				}
 				else
 				{
@@ -566,7 +565,7 @@ namespace Pelrinor
 			windowTitleUpdate();
 		}
 
-		private void saveAsToolStripMenuItem_Click(object sender, RoutedEventArgs e)
+		private void menu_FileSaveAs_Click(object sender, RoutedEventArgs e)
 		{
 			if (saveTimbre.ShowDialog() == true)
 			{
@@ -676,7 +675,7 @@ namespace Pelrinor
 			}
 			else
 			{
-				this.saveAsToolStripMenuItem_Click(this, null);
+				this.menu_FileSaveAs_Click(this, null);
 			}
 		}
 
@@ -936,7 +935,7 @@ namespace Pelrinor
 			this.GetSelectedKeypointControl().KeyPointPlay_Click(sender, e);
 		}
 
-		private void menu_HelpAbout_Click(object sender, RoutedEventArgs e)
+		private void menu_HelpWebsite_Click(object sender, RoutedEventArgs e)
 		{
 			Process.Start("http://www.pelrinor.example");
 		}

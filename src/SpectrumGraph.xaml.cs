@@ -377,17 +377,17 @@ namespace Pelrinor
         private void Harmonics_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
             this.DrawAllHarmonics(false);
-            PropertyChangedEventHandler HPH = new PropertyChangedEventHandler(Harmonic_PropertyChanged);
-            System.Collections.Specialized.NotifyCollectionChangedEventHandler hhh = new System.Collections.Specialized.NotifyCollectionChangedEventHandler(HarmonicPoint_CollectionChanged);
-            EventHandler HPCurH = new EventHandler(HarmonicPoint_CurrentChanged);
+            PropertyChangedEventHandler harmonicChanged = new PropertyChangedEventHandler(Harmonic_PropertyChanged);
+            System.Collections.Specialized.NotifyCollectionChangedEventHandler pointListChanged = new System.Collections.Specialized.NotifyCollectionChangedEventHandler(HarmonicPoint_CollectionChanged);
+            EventHandler currentPointChanged = new EventHandler(HarmonicPoint_CurrentChanged);
 
             if (e.NewItems != null)
             {
                 foreach (SndHarmonic h in e.NewItems)
                 {
-                    h.PropertyChanged += HPH;
-                    h.Point_List.CollectionChanged += hhh;
-                    CollectionViewSource.GetDefaultView(h.Point_List).CurrentChanged += HPCurH;
+                    h.PropertyChanged += harmonicChanged;
+                    h.Point_List.CollectionChanged += pointListChanged;
+                    CollectionViewSource.GetDefaultView(h.Point_List).CurrentChanged += currentPointChanged;
 
                     foreach (SndPoint p in h.Point_List)
                     {
@@ -486,15 +486,15 @@ namespace Pelrinor
             // Order matters here
             this.DrawKeypoints();
             this.DrawFundamental(true, true);
-            PropertyChangedEventHandler EPH = new PropertyChangedEventHandler(EnvelopePoint_PropertyChanged);
+            PropertyChangedEventHandler pointChanged = new PropertyChangedEventHandler(EnvelopePoint_PropertyChanged);
 
             if (e.NewItems != null)
             {
                 foreach (SndPoint p in e.NewItems)
                 {
-                    p.Basic.PropertyChanged += EPH;
-                    p.Vibrato.PropertyChanged += EPH;
-                    p.Tremolo.PropertyChanged += EPH;
+                    p.Basic.PropertyChanged += pointChanged;
+                    p.Vibrato.PropertyChanged += pointChanged;
+                    p.Tremolo.PropertyChanged += pointChanged;
                 }
             }
             dataChanged();
@@ -623,7 +623,7 @@ namespace Pelrinor
 		/// Inverse of SnapY for the cursor readout. In log mode y 0 gives min + (max-min) and the
 		/// bottom edge gives min + 1.
 		/// </summary>
-		protected double SnapyYrev(double y, double max, double min)
+		protected double SnapYInverse(double y, double max, double min)
 		{
             if (LogScale)
             {
@@ -1373,7 +1373,7 @@ namespace Pelrinor
 
 		private void KeyPointCanvas_MouseMove(object sender, MouseEventArgs e)
 		{
-			this.CursorPitch.Content = (int)this.SnapyYrev(e.GetPosition(KeyPointCanvas).Y, SpectrumDrawScalePitchMax(), SpectrumDrawScalePitchMin()) + " Hz";
+			this.CursorPitch.Content = (int)this.SnapYInverse(e.GetPosition(KeyPointCanvas).Y, SpectrumDrawScalePitchMax(), SpectrumDrawScalePitchMin()) + " Hz";
 			// Converts the cursor x to ms in the same way as the tooltip, clamped at 0 when the
 			// cursor is left of the canvas.
 			int time = (int)(Timbre.Total_Time * e.GetPosition(KeyPointCanvas).X / KeyPointCanvas.ActualWidth);
@@ -1413,7 +1413,7 @@ namespace Pelrinor
 		/// <summary>
 		/// Fades the cursor readout in over 256 ms when the pointer enters the plot.
 		/// </summary>
-		private void Canvases_MouseDown(object sender, MouseEventArgs e)
+		private void Canvases_MouseEnter(object sender, MouseEventArgs e)
 		{
 			DoubleAnimation ani = new DoubleAnimation();
 			ani.From = this.CursorInfo.Opacity;
@@ -1426,7 +1426,7 @@ namespace Pelrinor
 		/// <summary>
 		/// Fades the readout out again when the pointer leaves.
 		/// </summary>
-		private void Canvases_MouseUp(object sender, MouseEventArgs e)
+		private void Canvases_MouseLeave(object sender, MouseEventArgs e)
 		{
 			DoubleAnimation ani = new DoubleAnimation();
 			ani.From = this.CursorInfo.Opacity;

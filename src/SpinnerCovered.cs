@@ -99,10 +99,10 @@ namespace Pelrinor
 
             // The template must contain ellipses named Etch and Highlight, or the fill assignments
             // below throw.
-            target = (Ellipse)Template.FindName("Etch", this);
+            etch = (Ellipse)Template.FindName("Etch", this);
             // The brushes are cloned so that moving one knob's fill does not move every knob that
             // shares the resource.
-            target.Fill = ((Brush)FindResource("EtchedBrush")).Clone();
+            etch.Fill = ((Brush)FindResource("EtchedBrush")).Clone();
 
             highlight = (Ellipse)Template.FindName("Highlight", this);
             highlight.Fill = highlight.Fill.Clone();
@@ -140,7 +140,7 @@ namespace Pelrinor
         protected Point scrollStartPoint;
         protected double scrollStartValue;
 
-        protected Ellipse target;
+        protected Ellipse etch;
         protected Ellipse highlight;
         private double modifier = 0;
 
@@ -229,7 +229,7 @@ namespace Pelrinor
                 {
                     // modifier carries the offset left by earlier clicks so a drag does not jump
                     // the etching back.
-                    target.Fill.RelativeTransform = new TranslateTransform(distance + modifier, 0.0);
+                    etch.Fill.RelativeTransform = new TranslateTransform(distance + modifier, 0.0);
                 }
             }
 
@@ -245,7 +245,7 @@ namespace Pelrinor
             {
                 // Offsets from the current transform rather than from modifier, so wheel turns
                 // accumulate on their own.
-                target.Fill.RelativeTransform = new TranslateTransform(target.Fill.RelativeTransform.Value.OffsetX + (0.009 * e.Delta), 0);
+                etch.Fill.RelativeTransform = new TranslateTransform(etch.Fill.RelativeTransform.Value.OffsetX + (0.009 * e.Delta), 0);
             }
 
             base.OnPreviewMouseWheel(e);
@@ -262,7 +262,7 @@ namespace Pelrinor
             if (oldValue != Value)
             {
                 modifier += 0.05;
-                target.Fill.RelativeTransform = new TranslateTransform(modifier, 0.0);
+                etch.Fill.RelativeTransform = new TranslateTransform(modifier, 0.0);
             }
         }
 
@@ -274,7 +274,7 @@ namespace Pelrinor
             if (oldValue != Value)
             {
                 modifier -= 0.05;
-                target.Fill.RelativeTransform = new TranslateTransform(modifier, 0.0);
+                etch.Fill.RelativeTransform = new TranslateTransform(modifier, 0.0);
             }
         }
         #endregion
@@ -288,7 +288,7 @@ namespace Pelrinor
             if (oldValue != Value)
             {
                 modifier += 0.01;
-                target.Fill.RelativeTransform = new TranslateTransform(modifier, 0.0);
+                etch.Fill.RelativeTransform = new TranslateTransform(modifier, 0.0);
             }
         }
 
@@ -300,7 +300,7 @@ namespace Pelrinor
             if (oldValue != Value)
             {
                 modifier -= 0.01;
-                target.Fill.RelativeTransform = new TranslateTransform(modifier, 0.0);
+                etch.Fill.RelativeTransform = new TranslateTransform(modifier, 0.0);
             }
         }
         #endregion

@@ -34,18 +34,18 @@ namespace Pelrinor
 
 		public static void OnTimbreChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
 		{
-            SndEnvelopeCtrl pic = o as SndEnvelopeCtrl;
+            SndEnvelopeCtrl ctrl = o as SndEnvelopeCtrl;
             // Nothing is hooked while there is no timbre, or unless keypointControl was assigned
             // before Timbre changes.
-            if (pic.keypointControl != null && pic.Timbre != null)
+            if (ctrl.keypointControl != null && ctrl.Timbre != null)
             {
-                pic.Timbre.PitchEnvelope.Point_List.CollectionChanged += pic.keypointControl.Point_List_CollectionChanged;
+                ctrl.Timbre.PitchEnvelope.Point_List.CollectionChanged += ctrl.keypointControl.Point_List_CollectionChanged;
                 // The default view is shared by every binding to this list, so moving the current
                 // point anywhere reaches the key-point editor.
-                CollectionViewSource.GetDefaultView(pic.Timbre.PitchEnvelope.Point_List).CurrentChanged += pic.keypointControl.KeyPoint_CurrentChanged;
+                CollectionViewSource.GetDefaultView(ctrl.Timbre.PitchEnvelope.Point_List).CurrentChanged += ctrl.keypointControl.KeyPoint_CurrentChanged;
                 // Replays the whole list as one Add so the editor shows points that existed before
                 // the handlers were attached.
-                pic.keypointControl.Point_List_CollectionChanged(pic, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, pic.Timbre.PitchEnvelope.Point_List));
+                ctrl.keypointControl.Point_List_CollectionChanged(ctrl, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, ctrl.Timbre.PitchEnvelope.Point_List));
             }
 		}
 
