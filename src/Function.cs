@@ -354,7 +354,7 @@ namespace Pelrinor
             var formatSize = 16;
             // The RIFF size counts everything after the first 8 bytes: a 36-byte header remainder
             // plus the data.
-            var size = (int)(byteCount + 36);
+            var size = byteCount + 36;
             // Bytes per sample frame, here 2.
             var blockAlign = (short)(bits_per_sample / 8 * channels);
             writer.Write(RIFF.ToCharArray());

@@ -116,7 +116,7 @@ namespace Pelrinor
                 // the value is left alone. On Add the slider keeps its index instead.
                 double per = KeyPointSlider.Value / KeyPointSlider.Maximum;
 
-                if (Harmonic != null) { KeyPointSlider.Maximum = (double)(Harmonic.Point_List.Count - 1);}
+                if (Harmonic != null) { KeyPointSlider.Maximum = Harmonic.Point_List.Count - 1;}
 
                 if (!double.IsNaN(per) && e.Action !=  NotifyCollectionChangedAction.Add)
                     {KeyPointSlider.Value = Math.Round(per * KeyPointSlider.Maximum);}
@@ -249,7 +249,7 @@ namespace Pelrinor
         public void KeyPointPlay_Click(object sender, RoutedEventArgs e)
         {
             MainWindow window = (MainWindow)Window.GetWindow(this);
-            SndTimbre twt = window.Timbre; double pitch = twt.PitchEnvelope.Pitch;
+            double pitch = window.Timbre.PitchEnvelope.Pitch;
 
             // A harmonic's pitch is a multiplier of the timbre's base pitch. For example, 220 × 3
             // gives 660. Envelope keypoints play at the base pitch.

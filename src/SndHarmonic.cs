@@ -198,7 +198,7 @@ namespace Pelrinor
 
             // Example with 4 points and weight 0.5: 0.5*3 = 1.5, so p1 = [1], p2 = [2], and 0.5 is
             // returned.
-            weight = weight * (double)(Point_List.Count - 1);
+            weight = weight * (Point_List.Count - 1);
             int w1 = (int)weight;
             weight -= w1;
             int w2 = w1 + 1;

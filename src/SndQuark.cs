@@ -60,7 +60,7 @@ namespace Pelrinor
         {
             get { return (Math.Round(Noise_Depth * 100,2)); }
             // The write goes through the Noise_Depth setter, so clamping to 0..100 still applies.
-            set { if (Noise_Depth100 != value) { Noise_Depth = (double)value / 100; OnPropertyChanged("Noise_Depth100"); } }
+            set { if (Noise_Depth100 != value) { Noise_Depth = value / 100; OnPropertyChanged("Noise_Depth100"); } }
         }
 
         private double noise_Speed;
@@ -102,7 +102,7 @@ namespace Pelrinor
         public double Shape_Triangularity100
         {
             get { return (Math.Round(Shape_Triangularity * 100, 2)); }
-            set { if (Shape_Triangularity100 != value) { Shape_Triangularity = (double)value / 100; OnPropertyChanged("Shape_Triangularity100"); } }
+            set { if (Shape_Triangularity100 != value) { Shape_Triangularity = value / 100; OnPropertyChanged("Shape_Triangularity100"); } }
         }
 
         private double shape_Squareness;
@@ -125,7 +125,7 @@ namespace Pelrinor
         public double Shape_Squareness100
         {
             get { return (Math.Round(Shape_Squareness * 100, 2)); }
-            set { if (Shape_Squareness100 != value) { Shape_Squareness = (double)value / 100; OnPropertyChanged("Shape_Squareness100"); } }
+            set { if (Shape_Squareness100 != value) { Shape_Squareness = value / 100; OnPropertyChanged("Shape_Squareness100"); } }
         }
 
 
@@ -150,7 +150,7 @@ namespace Pelrinor
         public double Shape_Phase100
         {
             get { return (Math.Round(Shape_Phase * 100, 2)); }
-            set { if (Shape_Phase100 != value) { Shape_Phase = (double)value / 100; OnPropertyChanged("Shape_Phase100"); } }
+            set { if (Shape_Phase100 != value) { Shape_Phase = value / 100; OnPropertyChanged("Shape_Phase100"); } }
         }
 
 
@@ -175,7 +175,7 @@ namespace Pelrinor
         public double Shape_Skew100
         {
             get { return (Math.Round(Shape_Skew * 100, 2)); }
-            set { if (Shape_Skew100 != value) { Shape_Skew = (double)value / 100; OnPropertyChanged("Shape_Skew100"); } }
+            set { if (Shape_Skew100 != value) { Shape_Skew = value / 100; OnPropertyChanged("Shape_Skew100"); } }
         }
 
 
@@ -236,7 +236,7 @@ namespace Pelrinor
         public double Depth100
         {
             get { return (Math.Round(Depth * 100,2)); }
-            set { if (Depth100 != value) { Depth = (double)value / 100; OnPropertyChanged("Depth100"); } }
+            set { if (Depth100 != value) { Depth = value / 100; OnPropertyChanged("Depth100"); } }
         }
 
 

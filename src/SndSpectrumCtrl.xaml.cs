@@ -23,7 +23,7 @@ namespace Pelrinor {
 
 		public static readonly DependencyProperty TimbreProperty =
 			DependencyProperty.Register("Timbre", typeof(SndTimbre), typeof(SndSpectrumCtrl),
-			new FrameworkPropertyMetadata((SndTimbre) null, OnTimbreChanged));
+			new FrameworkPropertyMetadata(null, OnTimbreChanged));
 
 		public SndTimbre Timbre { get { return (SndTimbre) this.GetValue(TimbreProperty); } set { this.SetValue(TimbreProperty, value); } }
 
@@ -114,7 +114,7 @@ namespace Pelrinor {
 
 			// Max throws on an empty list, and delete keeps at least one harmonic. A highest pitch
 			// of 3.7 gives 4.
-			int newPitch = (int) Timbre.Harmonic_List.Select(SndHarmonic => SndHarmonic.Pitch).Max() + 1;
+			int newPitch = (int) Timbre.Harmonic_List.Select(h => h.Pitch).Max() + 1;
 
 			SndHarmonic harmonic = new SndHarmonic {
 				Pitch = newPitch,

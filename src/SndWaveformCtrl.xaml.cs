@@ -46,7 +46,7 @@ namespace Pelrinor
         
         // The selected index divided by the last index gives 0..1; with 11 points and index 5,
         // that is 50 %, and with a total time of 800 it is 400 ms.
-        double percentage = (double)System.Windows.Data.CollectionViewSource.GetDefaultView(currentHarmonic.Point_List).CurrentPosition / (double)(currentHarmonic.Point_List.Count-1);
+        double percentage = (double)System.Windows.Data.CollectionViewSource.GetDefaultView(currentHarmonic.Point_List).CurrentPosition / (currentHarmonic.Point_List.Count-1);
         return "[" + Math.Round(100*percentage, 1) + " % = " + Math.Round(Timbre.Total_Time * percentage, 1) + " ms]"; 
       }
     }
