@@ -550,8 +550,6 @@ namespace Pelrinor
 					new FileStream(filename, FileMode.Create))
 				{
 					writer.Serialize(file, this.Timbre);
-
-					file.Close();
 				}
 			}
 			catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
